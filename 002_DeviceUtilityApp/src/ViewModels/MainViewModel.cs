@@ -106,7 +106,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
     {
         try
         {
-            await _discoveryService.RunAsync(OnDiscoveredAsync, cancellationToken);
+            await _discoveryService.ListenAsync(OnDiscoveredAsync, cancellationToken);
         }
         catch (OperationCanceledException)
         {
