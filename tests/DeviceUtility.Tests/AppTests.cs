@@ -7,11 +7,13 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using DeviceUtility.App.Platform;
 using DeviceUtility.App.Platform.Windows;
 using DeviceUtility.App.ViewModels;
+using DeviceUtility.App.Views;
 using DeviceUtility.Tests;
 using Zenronor.Devices;
 using Zenronor.Devices.Discovery;
@@ -46,13 +48,13 @@ public class AppTests
     }
 
     [AvaloniaFact]
-    public async Task BroadcastsBecomeCardsThatClearGoStaleAndComeBack()
+    public async Task BroadcastsBecomeCardsThatOpenOnDoubleTapClearGoStaleAndComeBack()
     {
         int port = FreePort();
         using UdpClient device = new();
         MainViewModel viewModel = new(
             new UdpDeviceDiscoveryService(new BroadcastPacketParser(), port),
-            new WindowsAddressConfigurationService(),
+            new FailingAddressConfiguration(),
             new SystemBrowserLauncher());
         viewModel.Start();
         async Task<DeviceCardViewModel> Broadcast(string ip)
@@ -66,7 +68,13 @@ public class AppTests
         Assert.Equal(("S1", "Com Module RS232", "Add address"), (card.Serial, card.ProductName, card.ActionButtonText));
         Assert.Same(card, await Broadcast("192.0.2.11"));
 
-        card.IsExpanded = true;
+        MainWindow window = new() { DataContext = viewModel };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        DoubleClick(window, window.GetVisualDescendants().OfType<Button>().Single(button => button.Content is "Add address"));
+        Assert.False(card.IsExpanded);
+        DoubleClick(window, window.GetVisualDescendants().OfType<TextBlock>().Single(text => text.Text == "Com Module RS232"));
+        Assert.True(card.IsExpanded);
         viewModel.ClearDevicesCommand.Execute(null);
         Assert.False(viewModel.HasDevices);
         Assert.False(viewModel.ClearDevicesCommand.CanExecute(null));
@@ -107,6 +115,18 @@ public class AppTests
         Assert.Equal([IPAddress.Loopback], browser.Opened);
         Assert.Null(card.NetworkError);
         Assert.Equal((true, "Access is denied."), (failing.HasNetworkError, failing.NetworkError));
+    }
+
+    private static void DoubleClick(Window window, Control control)
+    {
+        Point point = control.TranslatePoint(new Point(2, 2), window)!.Value;
+        for (int click = 0; click < 2; click++)
+        {
+            window.MouseDown(point, MouseButton.Left);
+            window.MouseUp(point, MouseButton.Left);
+        }
+
+        Dispatcher.UIThread.RunJobs();
     }
 
     private static int FreePort()
