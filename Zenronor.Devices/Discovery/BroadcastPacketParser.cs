@@ -64,21 +64,20 @@ public sealed class BroadcastPacketParser
                     }
                     if (ipElement.HasValue)
                     {
-                        JsonElement ipValue = ipElement.GetValueOrDefault();
-                        string[] values = ReadStrings(ipValue);
-                        string[] subnets = ((!subnetElement.HasValue) ? Array.Empty<string>() : ReadStrings(subnetElement.GetValueOrDefault()));
-                        List<(IPAddress, int)> tuples = new List<(IPAddress, int)>();
+                        string[] values = ReadStrings(ipElement.Value);
+                        string[] subnets = subnetElement.HasValue ? ReadStrings(subnetElement.Value) : Array.Empty<string>();
+                        List<(IPAddress, int)> addresses = new List<(IPAddress, int)>();
                         // The index counts dropped entries too, so subnets stay paired by position
                         // with the original list.
                         for (int i = 0; i < values.Length; i++)
                         {
                             if (IPAddress.TryParse(values[i], out IPAddress address) && IsUsableDeviceAddress(address))
                             {
-                                int prefix = ReadPrefixLength((subnets.Length == 1) ? subnets[0] : ((i < subnets.Length) ? subnets[i] : null)) ?? 24;
-                                tuples.Add((address, prefix));
+                                int prefix = ReadPrefixLength(subnets.Length == 1 ? subnets[0] : i < subnets.Length ? subnets[i] : null) ?? 24;
+                                addresses.Add((address, prefix));
                             }
                         }
-                        advertisedAddresses = tuples;
+                        advertisedAddresses = addresses;
                     }
                 }
             }
@@ -96,9 +95,9 @@ public sealed class BroadcastPacketParser
             case JsonValueKind.Array:
                 // Non-string entries become null, which TryParse rejects, but they still take an
                 // index.
-                return value.EnumerateArray().Select(item => (item.ValueKind != JsonValueKind.String) ? null : item.GetString()).ToArray();
+                return value.EnumerateArray().Select(item => item.ValueKind == JsonValueKind.String ? item.GetString() : null).ToArray();
             case JsonValueKind.String:
-                return new string[1] { value.GetString() };
+                return new[] { value.GetString() };
             default:
                 return Array.Empty<string>();
         }
@@ -155,7 +154,7 @@ public sealed class BroadcastPacketParser
         return value.ValueKind switch
         {
             JsonValueKind.String => value.GetString() ?? string.Empty,
-            JsonValueKind.Array => string.Join(", ", value.EnumerateArray().Select(new Func<JsonElement, string>(FormatValue))),
+            JsonValueKind.Array => string.Join(", ", value.EnumerateArray().Select(FormatValue)),
             JsonValueKind.Null => string.Empty,
             _ => value.GetRawText(),
         };

@@ -77,12 +77,12 @@ public static class ProductCatalog
         string code;
         // Once any field was parsed, only field values are searched. A miss returns null without
         // trying the raw text or aliases.
-        if (((IReadOnlyCollection<KeyValuePair<string, string>>)packet.Data).Count > 0)
+        if (packet.Data.Count > 0)
         {
             // Assembly serial is tried before serial, then every field value. The first catalogued
             // code wins, so a part number in an earlier field takes precedence.
-            string[] source = new string[2] { packet.AssemblySerial, packet.Serial }.Concat(packet.Data.Values).ToArray();
-            foreach (string candidate in source)
+            string[] candidates = new[] { packet.AssemblySerial, packet.Serial }.Concat(packet.Data.Values).ToArray();
+            foreach (string candidate in candidates)
             {
                 if (candidate != null)
                 {
@@ -101,11 +101,8 @@ public static class ProductCatalog
             return CreateMatch(code);
         }
         // Returns the first alias found in the text.
-        foreach (KeyValuePair<string, string> legacyAlias in LegacyAliases)
+        foreach ((string aliasText, string aliasCode) in LegacyAliases)
         {
-            legacyAlias.Deconstruct(out var key, out var value);
-            string aliasText = key;
-            string aliasCode = value;
             if (packet.RawText.Contains(aliasText, StringComparison.OrdinalIgnoreCase))
             {
                 return CreateMatch(aliasCode);
@@ -118,11 +115,11 @@ public static class ProductCatalog
     {
         // The lookarounds require six digits standing alone: "1001402" has no match, "100140-02"
         // matches 100140. Uncatalogued six-digit runs are skipped and the search continues.
-        foreach (Match item in Regex.Matches(text, "(?<!\\d)\\d{6}(?!\\d)"))
+        foreach (Match match in Regex.Matches(text, "(?<!\\d)\\d{6}(?!\\d)"))
         {
-            if (Products.ContainsKey(item.Value))
+            if (Products.ContainsKey(match.Value))
             {
-                return item.Value;
+                return match.Value;
             }
         }
         return null;
@@ -130,7 +127,7 @@ public static class ProductCatalog
 
     private static ProductMatch CreateMatch(string code)
     {
-        (string, bool) tuple = Products[code];
-        return new ProductMatch(code, tuple.Item1, tuple.Item2);
+        (string name, bool hasWeb) = Products[code];
+        return new ProductMatch(code, name, hasWeb);
     }
 }
