@@ -1,4 +1,5 @@
 using Avalonia;
+using DeviceUtility.App.Platform.Windows;
 
 namespace DeviceUtility.App;
 
@@ -9,9 +10,9 @@ internal static class Program
     {
         // Checked before Avalonia is configured, so the helper mode runs without any UI and its
         // result becomes the process exit code.
-        if (DeviceUtility.App.Platform.Windows.NetworkHelperCommand.IsRequested(args))
+        if (NetworkHelperCommand.IsRequested(args))
         {
-            return DeviceUtility.App.Platform.Windows.NetworkHelperCommand.Run(args);
+            return NetworkHelperCommand.Run(args);
         }
 
         return BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);

@@ -15,7 +15,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
     private IAddressConfigurationService _addressConfiguration;
     private IBrowserLauncher _browser;
     private readonly CancellationTokenSource _cancellation;
-    private readonly Dictionary<DiscoveredDevice, DeviceCardViewModel> _devicesByDevice;
+    private readonly Dictionary<DiscoveredDevice, DeviceCardViewModel> _cardsByDevice;
     private readonly DispatcherTimer _staleTimer;
     private string? _errorMessage;
     private bool _started;
@@ -31,7 +31,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
         _addressConfiguration = addressConfiguration;
         _browser = browser;
         _cancellation = new CancellationTokenSource();
-        _devicesByDevice = [];
+        _cardsByDevice = [];
         _staleTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
         Devices = [];
         AppVersion = typeof(MainViewModel).Assembly
@@ -127,7 +127,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
         ErrorMessage = null;
         string interfaceName = InterfaceNameResolver.Resolve(device.InterfaceIndex);
 
-        if (_devicesByDevice.TryGetValue(device, out DeviceCardViewModel? existing))
+        if (_cardsByDevice.TryGetValue(device, out DeviceCardViewModel? existing))
         {
             existing.Update(packet, interfaceName);
             if (!Devices.Contains(existing))
@@ -144,14 +144,14 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
             interfaceName,
             _addressConfiguration,
             _browser);
-        _devicesByDevice.Add(device, card);
+        _cardsByDevice.Add(device, card);
         AddVisibleDevice(card);
     }
 
     private void OnStaleTimerTick(object? sender, EventArgs eventArgs)
     {
         DateTimeOffset now = DateTimeOffset.UtcNow;
-        foreach (DeviceCardViewModel device in _devicesByDevice.Values)
+        foreach (DeviceCardViewModel device in _cardsByDevice.Values)
             device.RefreshStaleness(now);
     }
 

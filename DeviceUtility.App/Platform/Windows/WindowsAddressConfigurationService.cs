@@ -29,7 +29,7 @@ public sealed class WindowsAddressConfigurationService : IAddressConfigurationSe
 {
     private readonly ElevatedNetworkHelperSession _helper = new();
 
-    public async Task<TemporaryNetworkConfiguration> EnsureReachableAsync(
+    public async Task<TemporaryNetworkConfiguration?> EnsureReachableAsync(
         DiscoveredDevice device,
         ParsedBroadcast packet,
         CancellationToken cancellationToken)
@@ -48,7 +48,7 @@ public sealed class WindowsAddressConfigurationService : IAddressConfigurationSe
 
         if (!plan.HasChanges)
         {
-            return null!;
+            return null;
         }
 
         var result = await _helper.ExecuteAsync(
